@@ -17,7 +17,6 @@ namespace ATDevice
         readonly TextWriter _log;
         readonly Dictionary<string, string> _replies;
         string[] _program;
-        List<string> _download = new List<string>();
         int _selfTestPolls;
 
         public Unit(string folder, TextWriter log)
@@ -35,6 +34,12 @@ namespace ATDevice
             {
                 using (var client = listener.AcceptTcpClient()) Serve(client.GetStream());
             }
+        }
+
+        // Serves a serial device, unbuffered so that it is read and written at once.
+        public void Serve(string device)
+        {
+            using (var port = new FileStream(device, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 0)) Serve(port);
         }
 
         // Answers the lines read from stream until it ends.
@@ -67,8 +72,9 @@ namespace ATDevice
                 case "S_REQ_LOAD_PROG_A":
                 case "API_S_REQ_LOAD_PROG_A":
                     string file = Path.Combine(_folder, "programs", value + ".txt");
-                    if (File.Exists(file)) _program = File.ReadAllLines(file);
-                    if (fields[0] == "API_S_REQ_LOAD_PROG_A") writer.WriteLine(File.Exists(file) ? "A_ACK_LOAD_PROG_A" : "A_NO_PROG_A");
+                    bool found = File.Exists(file);
+                    if (found) _program = File.ReadAllLines(file);
+                    if (fields[0] == "API_S_REQ_LOAD_PROG_A") writer.WriteLine(found ? "A_ACK_LOAD_PROG_A" : "A_NO_PROG_A");
                     break;
                 case "API_RUN_A":
                 case "API_SCOMP_A":
@@ -81,8 +87,6 @@ namespace ATDevice
                     foreach (string reply in answer) writer.WriteLine(reply);
                     break;
                 case "API_PROG_A":
-                    if (value == "1") _download = new List<string>();
-                    _download.Add(line.Substring(fields[0].Length + value.Length + 2));
                     if (value == "2") writer.Write("A_BUSY_API\nA_ACK_PROG_E\n");
                     break;
                 case ":SLF:TST:STD":

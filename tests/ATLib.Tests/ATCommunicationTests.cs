@@ -190,7 +190,7 @@ namespace ATLib.Tests
             {
                 Assert.True(SpinWait.SpinUntil(() => File.Exists(port) && File.Exists(port + "-unit"), 5000));
                 var unit = new Unit(UnitFixture.Folder, TextWriter.Null);
-                Task.Run(() => unit.Serve(new FileStream(port + "-unit", FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 0)));
+                Task.Run(() => unit.Serve(port + "-unit"));
                 using (var at = new ATCommunication(port))
                 {
                     Response<string> serialNumber = at.GetUnitSN();
