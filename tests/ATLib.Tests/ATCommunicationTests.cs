@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using ATDevice;
@@ -121,10 +123,21 @@ namespace ATLib.Tests
                 Response download = at.DownloadProgram(file);
                 Assert.True(download.Status, download.Message);
             }
-            File.Delete(file);
             Assert.True(_unit.Received("API_PROG_A,1,PROG T2"));
             Assert.True(_unit.Received("API_PROG_A,0,STEP 1"));
             Assert.True(_unit.Received("API_PROG_A,2,END"));
+
+            // A unit that takes the connection but never acknowledges the last line.
+            var silent = new TcpListener(IPAddress.Parse("127.0.0.3"), 5025);
+            silent.Start();
+            using (var at = new ATCommunication("127.0.0.3"))
+            {
+                Task<Response> unanswered = Task.Run(() => at.DownloadProgram(file));
+                Assert.True(unanswered.Wait(15000), "no answer to the last line kept the download waiting");
+                Assert.False(unanswered.Result.Status);
+            }
+            silent.Stop();
+            File.Delete(file);
         }
 
         [Fact]
@@ -157,6 +170,9 @@ namespace ATLib.Tests
                 Assert.False(aborted.Status);
                 Assert.Equal("Aborted", aborted.Message);
                 Assert.True(_unit.Received("API_ABORT_A"));
+                Task<Response<string>> next = Task.Run(() => { using (var other = Connect()) return other.GetUnitSN(); });
+                Assert.True(next.Wait(5000), "the aborted self-test kept the link open");
+                Assert.True(next.Result.Status, next.Result.Message);
             }
         }
 
@@ -212,6 +228,17 @@ namespace ATLib.Tests
                 Assert.StartsWith("Failed getting serial number. Error: ", serialNumber.Message);
                 Assert.Contains("refused", serialNumber.Message);
             }
+
+            // A unit that takes the connection but never answers.
+            var silent = new TcpListener(IPAddress.Parse("127.0.0.3"), 5025);
+            silent.Start();
+            using (var at = new ATCommunication("127.0.0.3"))
+            {
+                Task<Response<string>> unanswered = Task.Run(() => at.GetUnitSN());
+                Assert.True(unanswered.Wait(15000), "a unit that never answers kept the call waiting");
+                Assert.False(unanswered.Result.Status);
+            }
+            silent.Stop();
         }
     }
 }

@@ -441,11 +441,14 @@ namespace ATLib
                             break;
                         }
 
-                        while (!s.Contains("API_PROG_A,1,") && !s.Contains("API_PROG_A,0,"))
+                        //Wait for the acknowledgement until the unit has been silent for 5 seconds
+                        DateTime lastData = DateTime.Now;
+                        while (!s.Contains("API_PROG_A,1,") && !s.Contains("API_PROG_A,0,") && DateTime.Now - lastData < TimeSpan.FromSeconds(5))
                         {
                             if (_comms.Available() > 0)
                             {
                                 string data = _comms.ReadLine();
+                                lastData = DateTime.Now;
 
                                 if (s.Contains("API_PROG_A,2") && !data.Contains("A_BUSY_E") && !data.Contains("A_BUSY_API") && data.Contains("A_ACK_PROG_E"))
                                 {
@@ -453,6 +456,7 @@ namespace ATLib
                                     break;
                                 }
                             }
+                            else Thread.Sleep(10);
                         }
                     }
                     catch
@@ -500,6 +504,7 @@ namespace ATLib
 
                 if (token.IsCancellationRequested)
                 {
+                    _comms.Close();
                     return new Response<SelfTestResultSet>(false, "Aborted", null);
                 }
                 else

@@ -20,7 +20,7 @@ namespace ATLib
         {
             if (!_TcpClientSocket.Connected)
             {
-                _TcpClientSocket = new TcpClient();
+                _TcpClientSocket = new TcpClient { ReceiveTimeout = 5000 };
                 _TcpClientSocket.Connect(IPAddress.Parse(_IPaddress), 5025);
             }
         }
