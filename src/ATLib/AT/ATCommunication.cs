@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -442,13 +443,13 @@ namespace ATLib
                         }
 
                         //Wait for the acknowledgement until the unit has been silent for 5 seconds
-                        DateTime lastData = DateTime.Now;
-                        while (!s.Contains("API_PROG_A,1,") && !s.Contains("API_PROG_A,0,") && DateTime.Now - lastData < TimeSpan.FromSeconds(5))
+                        Stopwatch silence = Stopwatch.StartNew();
+                        while (!s.Contains("API_PROG_A,1,") && !s.Contains("API_PROG_A,0,") && silence.Elapsed < TimeSpan.FromSeconds(5))
                         {
                             if (_comms.Available() > 0)
                             {
                                 string data = _comms.ReadLine();
-                                lastData = DateTime.Now;
+                                silence.Restart();
 
                                 if (s.Contains("API_PROG_A,2") && !data.Contains("A_BUSY_E") && !data.Contains("A_BUSY_API") && data.Contains("A_ACK_PROG_E"))
                                 {
