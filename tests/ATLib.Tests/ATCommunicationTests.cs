@@ -1,8 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using ATDevice;
@@ -127,16 +125,12 @@ namespace ATLib.Tests
             Assert.True(_unit.Received("API_PROG_A,0,STEP 1"));
             Assert.True(_unit.Received("API_PROG_A,2,END"));
 
-            // A unit that takes the connection but never acknowledges the last line.
-            var silent = new TcpListener(IPAddress.Parse("127.0.0.3"), 5025);
-            silent.Start();
-            using (var at = new ATCommunication("127.0.0.3"))
+            using (var at = new ATCommunication(UnitFixture.Silent))
             {
                 Task<Response> unanswered = Task.Run(() => at.DownloadProgram(file));
                 Assert.True(unanswered.Wait(15000), "no answer to the last line kept the download waiting");
                 Assert.False(unanswered.Result.Status);
             }
-            silent.Stop();
             File.Delete(file);
         }
 
@@ -229,16 +223,12 @@ namespace ATLib.Tests
                 Assert.Contains("refused", serialNumber.Message);
             }
 
-            // A unit that takes the connection but never answers.
-            var silent = new TcpListener(IPAddress.Parse("127.0.0.3"), 5025);
-            silent.Start();
-            using (var at = new ATCommunication("127.0.0.3"))
+            using (var at = new ATCommunication(UnitFixture.Silent))
             {
                 Task<Response<string>> unanswered = Task.Run(() => at.GetUnitSN());
                 Assert.True(unanswered.Wait(15000), "a unit that never answers kept the call waiting");
                 Assert.False(unanswered.Result.Status);
             }
-            silent.Stop();
         }
     }
 }
