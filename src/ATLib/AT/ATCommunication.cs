@@ -166,7 +166,7 @@ namespace ATLib
                 string resultString = datastr.ToString();
 
                 //Loop through data and add to respective lists for parsing
-                List<string> resultList = Convert.ToString(resultString).Split(new[] { "\n" }, StringSplitOptions.RemoveEmptyEntries).ToList();
+                List<string> resultList = resultString.Split(new[] { "\n" }, StringSplitOptions.RemoveEmptyEntries).ToList();
                 List<string> valuesList = resultList.Where(x => x.Contains("A_RES_E,1,")).ToList();
                 List<string> resList = resultList.Where(x => x.Contains("A_RES_E,0,")).ToList();
                 List<string> overallList = resultList.Where(x => x.Contains("A_RES_E,2,")).ToList();
@@ -175,13 +175,13 @@ namespace ATLib
                 string title = string.Empty;
                 foreach (string s in valuesList)
                 {
-                    title = s.Split(',').ToArray()[2];
+                    title = s.Split(',')[2];
                 }
 
                 //Parse each line
                 foreach (string res in resList)
                 {
-                    string[] split = res.Split(',').ToArray();
+                    string[] split = res.Split(',');
 
                     int testNumber = int.Parse(split[2]) - 1;
                     string testName = split[3];
@@ -201,7 +201,7 @@ namespace ATLib
 
                 foreach (string res in overallList)
                 {
-                    string[] split = res.Split(',').ToArray();
+                    string[] split = res.Split(',');
                     duration = TimeSpan.FromSeconds((double)new decimal(float.Parse(split[2], CultureInfo.InvariantCulture.NumberFormat)));
                     overallResult = OverallResult(split[3]);
                     //retryCount = # of retries the station had done for the same product.
@@ -417,7 +417,7 @@ namespace ATLib
             {
                 _comms.Open();
                 List<string> temp = new List<string>();
-                string[] arr = File.ReadAllText(FilePath).Split(new[] { Environment.NewLine }, StringSplitOptions.None).ToArray();
+                string[] arr = File.ReadAllText(FilePath).Split(new[] { Environment.NewLine }, StringSplitOptions.None);
 
                 for (int i = 0; i < arr.Length - 1; i++)
                 {
@@ -500,7 +500,7 @@ namespace ATLib
                     {
                         _comms.WriteLine("API_ABORT_A");
                         data = "0";
-                    };
+                    }
                 }
 
                 if (token.IsCancellationRequested)
@@ -524,7 +524,7 @@ namespace ATLib
                         {
                             _comms.WriteLine("API_ABORT_A");
                             line = "</selftest>";
-                        };
+                        }
                     }
                     _comms.Close();
 

@@ -11,10 +11,7 @@ namespace ATLib
         public bool Pass => !ErrorCode && !ResultTooLow && !ResultTooHigh && !PolarityFailure;
         public FailureCause(string FailureHex)
         {
-            var failureBinary = Convert.ToInt32(FailureHex, 16);
-            var FailureString = Convert.ToString(failureBinary, 2);
-            FailureString = FailureString.PadLeft(4, '0');
-            char[] failureChar = FailureString.ToCharArray();
+            char[] failureChar = Convert.ToString(Convert.ToInt32(FailureHex, 16), 2).PadLeft(4, '0').ToCharArray();
             ErrorCode = false;
             ResultTooLow = false;
             ResultTooHigh = false;
