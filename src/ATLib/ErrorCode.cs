@@ -71,10 +71,10 @@ namespace ATLib
                 TestInterrupted = true;
             }
 
-            int IntErrorCode = Convert.ToInt32(errorCode.Substring(0, 1), 16);
-            if (IntErrorCode > 0 && IntErrorCode < 10)
+            int interruptCode = Convert.ToInt32(errorCode.Substring(0, 1), 16);
+            if (interruptCode > 0 && interruptCode < 10)
             {
-                Interrupt = (Interrupt)IntErrorCode;
+                Interrupt = (Interrupt)interruptCode;
             }
         }
     }

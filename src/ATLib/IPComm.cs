@@ -39,12 +39,12 @@ namespace ATLib
         public string ReadLine()
         {
             string ReadString = string.Empty;
-            char trgt;
+            char character;
             do
             {
-                trgt = Convert.ToChar(_TcpClientSocket.GetStream().ReadByte());
-                ReadString += trgt.ToString();
-            } while (trgt != '\n');
+                character = Convert.ToChar(_TcpClientSocket.GetStream().ReadByte());
+                ReadString += character.ToString();
+            } while (character != '\n');
 
             return ReadString.Replace("\n", "").Replace("\r", "");
         }

@@ -131,7 +131,7 @@ namespace ATLib
                 _comms.Open();
                 _comms.WriteLine("API_RUN_A");
                 StringBuilder datastr = new StringBuilder();
-                bool querytrig = false;
+                bool abortSent = false;
 
                 bool notFinished = true;
                 while (notFinished)
@@ -142,11 +142,11 @@ namespace ATLib
                     {
                         //If the station is still doing stuff. Keep looping.
                         notFinished = true;
-                        if (token.IsCancellationRequested && !querytrig)
+                        if (token.IsCancellationRequested && !abortSent)
                         {
                             //Abort Program
                             _comms.WriteLine("API_ABORT_A");
-                            querytrig = true;
+                            abortSent = true;
                         }
                     }
                     else
@@ -185,25 +185,25 @@ namespace ATLib
 
                     int testNumber = int.Parse(split[2]) - 1;
                     string testName = split[3];
-                    MeasurementType measurementType = MeasurementType(split[4]);
+                    MeasurementType measurementType = ParseMeasurementType(split[4]);
                     FailureCause failureCause = new FailureCause(split[5]);
                     ErrorCode errorCode = new ErrorCode(split[6]);
                     double result = double.Parse(split[7], CultureInfo.InvariantCulture.NumberFormat);
-                    Polarity polarity = Polarity(split[8]);
+                    Polarity polarity = ParsePolarity(split[8]);
 
                     testResults.Add(new TestResult(testNumber, testName, measurementType, failureCause, errorCode, result, polarity));
                 }
 
                 //Get Overall Results from string
                 TimeSpan duration = new TimeSpan();
-                OverallResult overallResult = ATLib.OverallResult.ABORTED;
+                OverallResult overallResult = OverallResult.ABORTED;
                 int retryCount = 0;
 
                 foreach (string res in overallList)
                 {
                     string[] split = res.Split(',');
                     duration = TimeSpan.FromSeconds((double)new decimal(float.Parse(split[2], CultureInfo.InvariantCulture.NumberFormat)));
-                    overallResult = OverallResult(split[3]);
+                    overallResult = ParseOverallResult(split[3]);
                     //retryCount = # of retries the station had done for the same product.
                     retryCount = Convert.ToInt32(split[4]);
                 }
@@ -227,43 +227,43 @@ namespace ATLib
             }
         }
 
-        private MeasurementType MeasurementType(string measurementType)
+        private MeasurementType ParseMeasurementType(string measurementType)
         {
             switch (measurementType)
             {
                 case "A":
-                    return ATLib.MeasurementType.ACMeasurement;
+                    return MeasurementType.ACMeasurement;
                 case "D":
-                    return ATLib.MeasurementType.DCMeasurement;
+                    return MeasurementType.DCMeasurement;
                 default:
-                    return ATLib.MeasurementType.NoMeasurementType;
+                    return MeasurementType.NoMeasurementType;
             }
         }
 
-        private Polarity Polarity(string polarity)
+        private Polarity ParsePolarity(string polarity)
         {
             switch (polarity) {
                 case "+":
-                    return ATLib.Polarity.Positive;
+                    return Polarity.Positive;
                 case "-":
-                    return ATLib.Polarity.Negative;
+                    return Polarity.Negative;
                 default:
-                    return ATLib.Polarity.DontCare;
+                    return Polarity.DontCare;
             }
         }
 
-        private OverallResult OverallResult(string overallResult)
+        private OverallResult ParseOverallResult(string overallResult)
         {
             switch (overallResult.ToUpper())
             {
                 case "PASSED":
-                    return ATLib.OverallResult.PASSED;
+                    return OverallResult.PASSED;
                 case "FAILED":
-                    return ATLib.OverallResult.FAILED;
+                    return OverallResult.FAILED;
                 case "RETRIED":
-                    return ATLib.OverallResult.RETRIED;
+                    return OverallResult.RETRIED;
                 default:
-                    return ATLib.OverallResult.ABORTED;
+                    return OverallResult.ABORTED;
             }
         }
         #endregion
@@ -416,19 +416,19 @@ namespace ATLib
             try
             {
                 _comms.Open();
-                List<string> temp = new List<string>();
-                string[] arr = File.ReadAllText(FilePath).Split(new[] { Environment.NewLine }, StringSplitOptions.None);
+                List<string> commands = new List<string>();
+                string[] lines = File.ReadAllText(FilePath).Split(new[] { Environment.NewLine }, StringSplitOptions.None);
 
-                for (int i = 0; i < arr.Length - 1; i++)
+                for (int i = 0; i < lines.Length - 1; i++)
                 {
-                    if (i == 0) temp.Add(string.Format("API_PROG_A,{0},{1}", 1, arr[i]));
-                    else if (i + 1 == arr.Length - 1) temp.Add(string.Format("API_PROG_A,{0},{1}", 2, arr[i]));
-                    else temp.Add(string.Format("API_PROG_A,{0},{1}", 0, arr[i]));
+                    if (i == 0) commands.Add(string.Format("API_PROG_A,{0},{1}", 1, lines[i]));
+                    else if (i + 1 == lines.Length - 1) commands.Add(string.Format("API_PROG_A,{0},{1}", 2, lines[i]));
+                    else commands.Add(string.Format("API_PROG_A,{0},{1}", 0, lines[i]));
                 }
 
                 string response = "";
 
-                foreach (string s in temp)
+                foreach (string s in commands)
                 {
                     try
                     {
@@ -787,7 +787,7 @@ namespace ATLib
 
                 _comms.WriteLine("API_SCOMP_A");
                 string data = string.Empty;
-                bool querytrig = false;
+                bool abortSent = false;
 
                 bool notFinished = true;
                 while (notFinished)
@@ -798,11 +798,11 @@ namespace ATLib
                     {
                         //If the station is still doing stuff. Keep looping.
                         notFinished = true;
-                        if (token.IsCancellationRequested && !querytrig)
+                        if (token.IsCancellationRequested && !abortSent)
                         {
                             //Abort Program
                             _comms.WriteLine("API_ABORT_A");
-                            querytrig = true;
+                            abortSent = true;
                         }
                     }
                     else
@@ -850,7 +850,7 @@ namespace ATLib
 
                 _comms.WriteLine("API_OCOMP_A");
                 string data = string.Empty;
-                bool querytrig = false;
+                bool abortSent = false;
 
                 bool notFinished = true;
                 while (notFinished)
@@ -861,11 +861,11 @@ namespace ATLib
                     {
                         //If the station is still doing stuff. Keep looping.
                         notFinished = true;
-                        if (token.IsCancellationRequested && !querytrig)
+                        if (token.IsCancellationRequested && !abortSent)
                         {
                             //Abort Program
                             _comms.WriteLine("API_ABORT_A");
-                            querytrig = true;
+                            abortSent = true;
                         }
                     }
                     else
@@ -913,7 +913,7 @@ namespace ATLib
 
                 _comms.WriteLine("API_LCOMP_A");
                 string data = string.Empty;
-                bool querytrig = false;
+                bool abortSent = false;
 
                 bool notFinished = true;
                 while (notFinished)
@@ -924,11 +924,11 @@ namespace ATLib
                     {
                         //If the station is still doing stuff. Keep looping.
                         notFinished = true;
-                        if (token.IsCancellationRequested && !querytrig)
+                        if (token.IsCancellationRequested && !abortSent)
                         {
                             //Abort Program
                             _comms.WriteLine("API_ABORT_A");
-                            querytrig = true;
+                            abortSent = true;
                         }
                     }
                     else
